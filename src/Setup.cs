@@ -124,14 +124,14 @@ internal static class Installer {
   private static void Extract(Stream input, string stage, string app, IProgress<long> progress) {
     // The trailing separator makes the prefix test match only paths inside the app folder, not a
     // sibling whose name begins with squadharbor.
-    string routeRoot = Path.GetFullPath(app) + Path.DirectorySeparatorChar;
+    string appRoot = Path.GetFullPath(app) + Path.DirectorySeparatorChar;
     byte[] buffer = new byte[262144];
     long total = 0;
     int percent = 0;
     using (ZipArchive archive = new ZipArchive(input, ZipArchiveMode.Read, true)) {
       foreach (ZipArchiveEntry entry in archive.Entries) {
         string target = Path.GetFullPath(Path.Combine(stage, entry.FullName));
-        if (!target.StartsWith(routeRoot, StringComparison.OrdinalIgnoreCase) || entry.Name.Length == 0)
+        if (!target.StartsWith(appRoot, StringComparison.OrdinalIgnoreCase) || entry.Name.Length == 0)
           throw new IOException("Setup contains an invalid app file path.");
         Directory.CreateDirectory(Path.GetDirectoryName(target));
         using (Stream source = entry.Open())
