@@ -274,10 +274,9 @@ internal sealed class InstallerFlow {
 
     try {
       if (!alreadyThere) {
-        Action<long> shown = UpdateProgress;
         // Progress is created on the UI thread, so UpdateProgress runs there even though Install
         // reports from a worker thread.
-        IProgress<long> progress = new Progress<long>(shown);
+        IProgress<long> progress = new Progress<long>(UpdateProgress);
         // Copies parent so the worker uses the folder chosen when the install began.
         string folder = parent;
         await Task.Run(delegate { Installer.Install(folder, destination, progress); });
